@@ -111,7 +111,7 @@ public static class AdminCommands
     public static string Sha256Hex(string s) =>
         Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(s)));
 
-    private static bool TryOpen(string statePath, out StateStore store)
+    internal static bool TryOpen(string statePath, out StateStore store)
     {
         try
         {

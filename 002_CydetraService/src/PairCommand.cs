@@ -134,7 +134,7 @@ public static class PairCommand
             agent_version = MachineInfo.AgentVersion,
             tz = MachineInfo.TimeZoneIana(),
             utc_offset_sec = MachineInfo.UtcOffsetSec(),
-            roblox_username = WindowsSession.InteractiveUser().Item2,
+            roblox_username = WindowsSession.InteractiveUser().User,
         };
         string json = Cydetra.Core.CydetraJson.Serialize(request);
         HttpResponseMessage resp;

@@ -30,7 +30,7 @@ public static class OfflineCodes {
     /// Finds (counter, minutes) for the code among steps (lastUsed, lastUsed+window].
     /// Returns null if there is no match — wrong code, already-used code, or foreign secret.
     /// </summary>
-    public static (long counter, int minutes)? Find(
+    public static (long Counter, int Minutes)? Find(
         byte[] secret, string code, long lastUsed, int window = Window) {
         // Spaces and dashes are dropped so "123-456" and "123 456" both match; null is treated as
         // empty.

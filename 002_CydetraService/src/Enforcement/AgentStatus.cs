@@ -1,4 +1,5 @@
 using Cydetra.Core.Protocol;
+using ReasonCode = Cydetra.Core.Policy.Decision.Reasons;
 
 namespace Cydetra.Service.Enforcement;
 

@@ -127,7 +127,7 @@ public sealed class Enforcer(
                 // today and yesterday.
                 foreach (var d in s.UsedSec.Keys.Where(d => string.CompareOrdinal(d, LocalTime.DateText(now.AddDays(-30))) < 0).ToList()) s.UsedSec.Remove(d);
                 foreach (var d in s.LocalBonusMin.Keys.Where(d => string.CompareOrdinal(d, LocalTime.DateText(now.AddDays(-2))) < 0).ToList()) s.LocalBonusMin.Remove(d);
-            }, immediate: false);
+            }, saveNow: false);
         }
 
         // Локальные распоряжения истекают сами — выметаем, чтобы не копились и действовали как надо.
@@ -136,7 +136,7 @@ public sealed class Enforcer(
             // Runs about once a minute. Grants with an unparseable Until are kept, because
             // TryParse fails before the time comparison.
             store.Update(s => s.LocalGrants.RemoveAll(g => LocalTime.TryParse(g.Until, out var until) && until <= now),
-                immediate: false);
+                saveNow: false);
         }
 
         var procs = detector.Current;
@@ -163,7 +163,7 @@ public sealed class Enforcer(
         {
             SetNetwork(false);
             _playing = playingNow;
-            Publish(mode, new(true, "ok"), policy, used, playingNow, now);
+            Publish(mode, new(true, "ok", null, null, null, 0), policy, used, playingNow, now);
             return;
         }
 
@@ -195,7 +195,7 @@ public sealed class Enforcer(
         {
             own++;
             used++;
-            store.Update(s => s.UsedSec[today] = own, immediate: false);
+            store.Update(s => s.UsedSec[today] = own, saveNow: false);
         }
 
         // _playing changes only here and in the inactive branch, so each start or stop sends usage
@@ -215,7 +215,7 @@ public sealed class Enforcer(
         SetNetwork(!decision.Allowed);
 
         var drift = TimeSpan.Zero;
-        if (clock.CheckDrift(ref drift))
+        if (clock.CheckDrift(out drift))
             Security("clock_changed", $"Системные часы расходятся с расчётными на {Math.Round(drift.TotalMinutes)} мин");
 
         Publish(mode, decision, policy, used, playingNow, now);

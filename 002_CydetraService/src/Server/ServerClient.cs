@@ -235,7 +235,7 @@ public sealed class ServerClient : BackgroundService
                     break;
                 case PongMessage pong:
                     if (LocalTime.TryParseUtc(pong.ServerTime, out var serverUtc))
-                        _clock.Sync(serverUtc);
+                        _clock.Sync(serverUtc, null);
                     break;
                 case ServerTextMessage text:
                     _log.LogInformation("Сообщение от родителя ({From}): {Text}", text.From, text.Text);
