@@ -79,6 +79,11 @@ public sealed class UiPipeServer : BackgroundService
 
     private NamedPipeServerStream CreatePipe()
     {
+        // Вне Windows ACL нет: тот же канал без прав доступа (в Linux — сокет CoreFxPipe_<имя> во временной папке).
+        if (!OperatingSystem.IsWindows())
+            return new NamedPipeServerStream(_pipeName, PipeDirection.InOut,
+                NamedPipeServerStream.MaxAllowedServerInstances,
+                PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 4096, 4096);
         // SYSTEM, администраторы и учётка самого процесса — полный доступ;
         // вошедшие пользователи (ребёнок) — чтение/запись статуса и запросов.
         var security = new PipeSecurity();
