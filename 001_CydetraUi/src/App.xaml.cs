@@ -183,24 +183,24 @@ internal static class Demo
         string reason = "ok", string? next = null) => new
         {
             type = "state",
-            status = "active",
+            mode = "active",
             allowed,
             reason,
-            remaining,
-            nextAllowedAt = next,
-            child = "Лев",
+            remaining_sec = remaining,
+            next_allowed_at = next,
+            child_name = "Лев",
             playing,
             warnDefault = 2700,
             demoCode = true,
-            time = Now,
+            local_time = Now,
             tasks = new object[]
             {
-                new { id = "t1", title = "Сделать уроки", icon = "📚", minutes = 20, points = 2, period = "daily", state = "open" },
-                new { id = "t2", title = "Убрать комнату", icon = "🧹", minutes = 15, points = 2, period = "daily", state = "pending" },
-                new { id = "t3", title = "Тренировка", icon = "🏃", minutes = 15, points = 2, period = "daily", state = "approved" },
-                new { id = "t4", title = "Почитать 20 минут", icon = "📖", minutes = 10, points = 1, period = "daily", state = "open" },
+                new { id = "t1", title = "Сделать уроки", emoji = "📚", reward_min = 20, reward_stars = 2, repeat = "daily", status = "open" },
+                new { id = "t2", title = "Убрать комнату", emoji = "🧹", reward_min = 15, reward_stars = 2, repeat = "daily", status = "pending" },
+                new { id = "t3", title = "Тренировка", emoji = "🏃", reward_min = 15, reward_stars = 2, repeat = "daily", status = "approved" },
+                new { id = "t4", title = "Почитать 20 минут", emoji = "📖", reward_min = 10, reward_stars = 1, repeat = "daily", status = "open" },
             },
-            reward = new { points = 42, level = "Знаток", icon = "🎓", toNext = 4 },
+            game = new { stars = 42, level = "Знаток", level_emoji = "🎓", toNext = 4 },
         };
 
     public static void Show(Presenter p, string s)
@@ -212,15 +212,15 @@ internal static class Demo
                 break;
             case "warn10":
                 p.Handle(J(State(600)));
-                p.Handle(J(new { type = "warning", minutes = 10, remaining = 600, text = "Осталось 10 минут" }));
+                p.Handle(J(new { type = "warning", minutes = 10, remaining_sec = 600, text = "Осталось 10 минут" }));
                 break;
             case "warn5":
                 p.Handle(J(State(300)));
-                p.Handle(J(new { type = "warning", minutes = 5, remaining = 300, text = "Осталось 5 минут" }));
+                p.Handle(J(new { type = "warning", minutes = 5, remaining_sec = 300, text = "Осталось 5 минут" }));
                 break;
             case "warn1":
                 p.Handle(J(State(60)));
-                p.Handle(J(new { type = "warning", minutes = 1, remaining = 60, text = "Осталось 1 минута" }));
+                p.Handle(J(new { type = "warning", minutes = 1, remaining_sec = 60, text = "Осталось 1 минута" }));
                 // Часы бегут, чтобы был виден обратный отсчёт до нуля.
                 long t = 60;
                 var live = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
@@ -236,28 +236,28 @@ internal static class Demo
                 break;
             case "blocked-limit":
                 p.Handle(J(State(0, false, false, "limit_reached", "2026-10-08T16:00:00")));
-                p.Handle(J(new { type = "blocked", reason = "limit_reached", nextAllowedAt = "2026-10-08T16:00:00" }));
+                p.Handle(J(new { type = "blocked", reason = "limit_reached", next_allowed_at = "2026-10-08T16:00:00" }));
                 break;
             case "blocked-stop":
                 p.Handle(J(State(0, false, false, "parent_stop", "2026-10-10T10:00:00")));
-                p.Handle(J(new { type = "blocked", reason = "parent_stop", nextAllowedAt = "2026-10-10T10:00:00" }));
+                p.Handle(J(new { type = "blocked", reason = "parent_stop", next_allowed_at = "2026-10-10T10:00:00" }));
                 break;
             case "blocked-early":
                 p.Handle(J(State(0, false, false, "before_window", "2026-10-07T16:00:00")));
-                // The state's nextAllowedAt differs from the blocked message's value.
-                p.Handle(J(new { type = "blocked", reason = "before_window", nextAllowedAt = "2026-10-07T18:30:00" }));
+                // The state's next_allowed_at differs from the blocked message's value.
+                p.Handle(J(new { type = "blocked", reason = "before_window", next_allowed_at = "2026-10-07T18:30:00" }));
                 break;
             case "request":
                 p.ShowRequest();
                 break;
             case "answer-ok":
-                p.Handle(J(new { type = "request_answer", decision = "approved", minutes = 30, @by = "Мама" }));
+                p.Handle(J(new { type = "request_answer", status = "approved", minutes = 30, @by = "Мама" }));
                 break;
             case "answer-no":
-                p.Handle(J(new { type = "request_answer", decision = "denied", minutes = 0, @by = "Папа" }));
+                p.Handle(J(new { type = "request_answer", status = "denied", minutes = 0, @by = "Папа" }));
                 break;
             case "message":
-                p.Handle(J(new { type = "message", text = "Иди ужинать, всё остывает!", @by = "Мама" }));
+                p.Handle(J(new { type = "message", text = "Иди ужинать, всё остывает!", from = "Мама" }));
                 break;
             case "code":
                 p.ShowCode();
@@ -267,10 +267,10 @@ internal static class Demo
                 p.ShowTasks();
                 break;
             case "task-ok":
-                p.Handle(J(new { type = "task_answer", id = "t1", title = "Сделать уроки", decision = "approved", minutes = 20, points = 2, @by = "Мама" }));
+                p.Handle(J(new { type = "task_answer", task_id = "t1", title = "Сделать уроки", status = "approved", minutes = 20, stars = 2, @by = "Мама" }));
                 break;
             case "task-no":
-                p.Handle(J(new { type = "task_answer", id = "t1", title = "Убрать комнату", decision = "rejected", minutes = 0, points = 0, @by = "Папа" }));
+                p.Handle(J(new { type = "task_answer", task_id = "t1", title = "Убрать комнату", status = "rejected", minutes = 0, stars = 0, @by = "Папа" }));
                 break;
             case "revoked":
                 p.Handle(J(new { type = "revoked", text = "Таймыч отключён родителем. Ограничений больше нет." }));

@@ -241,9 +241,9 @@ public sealed class Presenter
         if (DateTime.UtcNow - _blockedShownAt < TimeSpan.FromSeconds(30)) return;
         _blockedShownAt = DateTime.UtcNow;
         _blocked = new BlockedWindow(reason, next ?? _next, _now,
-            requestsLeftHint: _requestsLeftHint > 0,
-            onAsk: ShowRequest, onCode: ShowCode,
-            onTasks: HasOpenTasks() ? ShowTasks : (Action?)null);
+            canAsk: _requestsLeftHint > 0,
+            ask: ShowRequest, code: ShowCode,
+            tasks: HasOpenTasks() ? ShowTasks : (Action?)null);
         _blocked.Closed += (_, _) => _blocked = null;
         _blocked.Show();
         _blocked.Activate();
@@ -290,7 +290,7 @@ public sealed class Presenter
             if (!await _send(new { type = "request", reason })) return (false, "Таймыч не запущен — просьбу не отправить");
             if (await WaitAsync(_pendingRequest.Task) is not { } r)
                 return (false, "Таймыч не ответил, попробуй ещё раз");
-            return (Bool(r, "ok"), Str(r, "text") ?? "");
+            return (Bool(r, "ok"), Str(r, "error") ?? "");
         });
         _request.Closed += (_, _) => _request = null;
         _request.Show();
@@ -307,7 +307,7 @@ public sealed class Presenter
             if (!await _send(new { type = "offline_code", code })) return (false, "Таймыч не запущен — код не проверить");
             if (await WaitAsync(_pendingCode.Task) is not { } r)
                 return (false, "Таймыч не ответил, попробуй ещё раз");
-            return (Bool(r, "ok"), Str(r, "text") ?? "");
+            return (Bool(r, "ok"), Str(r, "error") ?? "");
         });
         _code.Closed += (_, _) => _code = null;
         _code.Show();
@@ -321,10 +321,10 @@ public sealed class Presenter
         {
             if (DemoReply?.Invoke("task", id) is { } d) return d;
             _pendingTask = new TaskCompletionSource<JsonElement>();
-            if (!await _send(new { type = "task_done", id })) return (false, "Таймыч не запущен — отметку не отправить");
+            if (!await _send(new { type = "task_done", task_id = id })) return (false, "Таймыч не запущен — отметку не отправить");
             if (await WaitAsync(_pendingTask.Task) is not { } r)
                 return (false, "Таймыч не ответил, попробуй ещё раз");
-            return (Bool(r, "ok"), Str(r, "text") ?? "");
+            return (Bool(r, "ok"), Str(r, "error") ?? "");
         });
         // Fills a new window from the last state, since an update may not arrive soon.
         if (_lastState is { } last) _tasks.Update(last);

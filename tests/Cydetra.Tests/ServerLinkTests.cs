@@ -139,7 +139,7 @@ public sealed class ServerLinkTests : IDisposable
 
         _server.Post(device + "/revoke");
         host.WaitFor("Сервер отклонил токен (WebSocket 4401)");
-        Assert.Contains("Ограничений больше нет", ui.Next("revoked").GetProperty("message").GetString());
+        Assert.Contains("Ограничений больше нет", ui.Next("revoked").GetProperty("text").GetString());
         Assert.Contains("\"revoked\":true", Proc.Run(Service, "status", "--state", State).Output);
 
         var again = _server.Pair(State).GetProperty("device_id").GetString()!;
@@ -187,5 +187,24 @@ public sealed class ServerLinkTests : IDisposable
         _server.WaitInbox(device, m => Type(m) == "offline_code_used" && m.GetProperty("minutes").GetInt32() == 30);
         ui.Send(new { type = "offline_code", code });
         Assert.False(ui.Next("offline_code_result").GetProperty("ok").GetBoolean());
+    }
+
+    [Fact]
+    public void The_ui_gets_warning_minutes_and_requests_left_under_its_names()
+    {
+        var device = _server.Pair(State).GetProperty("device_id").GetString()!;
+        using var host = Host();
+        _server.WaitInbox(device, m => Type(m) == "hello");
+        using var ui = new UiPipe(_pipe);
+        _server.Post(device + "/policy", $$$"""
+            {"overrides":[{"kind":"grant","until":"{{{DateTime.Now.AddMinutes(4):yyyy-MM-ddTHH:mm:ss}}}"}],
+             "day":{"date":"{{{DateTime.Now:yyyy-MM-dd}}}","requests_left":2}}
+            """);
+        Assert.Equal(2, ui.Next("state", m => m.GetProperty("requests_left").ValueKind == JsonValueKind.Number).GetProperty("requests_left").GetInt32());
+
+        using var game = StartRoblox();
+        var warning = ui.Next("warning");
+        Assert.Equal(5, warning.GetProperty("minutes").GetInt32());
+        Assert.InRange(warning.GetProperty("remaining_sec").GetInt64(), 200, 240);
     }
 }

@@ -33,6 +33,8 @@ public sealed record AgentStatus
     public string LocalTime { get; init; } = "";
     public List<PolicyTask> Tasks { get; init; } = [];
     public PolicyGame? Game { get; init; }
+    /// <summary>Остаток просьб на сегодня из политики; null — неизвестно.</summary>
+    public int? RequestsLeft { get; init; }
 
     /// <summary>Человеческая причина запрета.</summary>
     public static string TextFor(string mode, string reason)

@@ -153,7 +153,7 @@ public sealed class Enforcer(
         if (mode != _lastMode)
         {
             log.LogInformation("Режим: {Mode} — {Text}", mode, AgentStatus.TextFor(mode, "ok"));
-            if (mode == "revoked") ui.Publish(new { type = "revoked", message = "Таймыч отключён родителем. Ограничений больше нет." });
+            if (mode == "revoked") ui.Publish(new { type = "revoked", text = "Таймыч отключён родителем. Ограничений больше нет." });
             _lastMode = mode;
         }
         // When the device is unpaired or revoked the network is unblocked and time is neither
@@ -239,6 +239,7 @@ public sealed class Enforcer(
             NextAllowedAt = LocalTime.ToText(d.NextAllowedAt), ChildName = policy?.ChildName, Warning = _warning,
             Playing = playing, UsedSec = used, Connected = outbox.Connected, LocalTime = LocalTime.ToText(now),
             Tasks = policy?.Tasks ?? [], Game = policy?.Game,
+            RequestsLeft = policy?.Day.Date == LocalTime.DateText(now) ? policy.Day.RequestsLeft : null,
         };
         ui.PublishStatus(_status);
     }
@@ -272,7 +273,7 @@ public sealed class Enforcer(
         _warning = $"Осталось {AgentStatus.Minutes(mins)}";
         var endsAt = LocalTime.ToText(d.EndsAt);
         log.LogInformation("Предупреждение: {Text} (конец в {EndsAt})", _warning, endsAt);
-        ui.Publish(new { type = "warning", warnMin = _warnedMin, remainingSec = d.RemainingSec, endsAt, message = _warning });
+        ui.Publish(new { type = "warning", minutes = _warnedMin, remainingSec = d.RemainingSec, endsAt, message = _warning });
     }
 
     // --- блокировка ---
