@@ -13,10 +13,13 @@ public sealed class ServerLinkTests : IDisposable
     private readonly StubServer _server = new();
     private readonly string _dir = Directory.CreateTempSubdirectory("cydetra-").FullName;
     private readonly string _pipe = "cydetra-test-" + Guid.NewGuid().ToString("N");
+    private readonly List<Process> _games = [];
     private string State => Path.Combine(_dir, "state.json");
 
     public void Dispose()
     {
+        // A game that the service was not told to close is closed here.
+        foreach (var g in _games) { if (!g.HasExited) g.Kill(); g.Dispose(); }
         _server.Dispose();
         Directory.Delete(_dir, true);
     }
@@ -33,7 +36,8 @@ public sealed class ServerLinkTests : IDisposable
     {
         var roblox = Path.Combine(_dir, "RobloxPlayerBeta");
         File.Copy("/bin/sleep", roblox, true);
-        return Process.Start(roblox, "300");
+        _games.Add(Process.Start(roblox, "300"));
+        return _games[^1];
     }
 
     [Fact]
@@ -96,7 +100,7 @@ public sealed class ServerLinkTests : IDisposable
         _server.WaitInbox(device, m => Type(m) == "usage");
 
         _server.Post(device + "/policy", Grant());
-        using var game = StartRoblox();
+        var game = StartRoblox();
         _server.WaitInbox(device, m => Type(m) == "usage" && m.GetProperty("playing").GetBoolean());
         var seen = _server.Inbox(device).Count;
 
@@ -202,7 +206,7 @@ public sealed class ServerLinkTests : IDisposable
             """);
         Assert.Equal(2, ui.Next("state", m => m.GetProperty("requests_left").ValueKind == JsonValueKind.Number).GetProperty("requests_left").GetInt32());
 
-        using var game = StartRoblox();
+        StartRoblox();
         var warning = ui.Next("warning");
         Assert.Equal(5, warning.GetProperty("minutes").GetInt32());
         Assert.InRange(warning.GetProperty("remaining_sec").GetInt64(), 200, 240);
