@@ -38,6 +38,9 @@ public sealed class Proc : IDisposable
     public bool Exited(int ms) => _p.WaitForExit(ms);
     public int ExitCode => _p.ExitCode;
 
+    /// <summary>An orderly stop, as the service manager or systemd asks for it (SIGTERM).</summary>
+    public void Terminate() => Process.Start("kill", ["-TERM", _p.Id.ToString()])!.WaitForExit();
+
     /// <summary>Waits until a printed line holds the text; fails with the whole output otherwise.</summary>
     public string WaitFor(string text, int seconds = 20)
     {

@@ -71,4 +71,19 @@ public sealed class ServiceJobTests : IDisposable
         Assert.True(game.WaitForExit(15_000), host.Output);
         host.WaitFor("Roblox закрыт: RobloxPlayerBeta.exe");
     }
+
+    [Fact]
+    public void An_orderly_stop_writes_that_the_service_is_not_running()
+    {
+        var path = Path.Combine(_dir, "state.json");
+        File.WriteAllText(path, PairedState());
+        using (var host = new Proc(Service, ["run", "--console", "--state", path],
+            new Dictionary<string, string> { ["Cydetra__PipeName"] = "cydetra-test-" + Guid.NewGuid().ToString("N") }))
+        {
+            host.WaitFor("Режим: active");
+            host.Terminate();
+            Assert.True(host.Exited(15_000), host.Output);
+        }
+        Assert.Contains("\"running\":false", File.ReadAllText(path));
+    }
 }

@@ -83,7 +83,7 @@ public sealed class Enforcer(
     {
         await base.StopAsync(ct);
         // Running=false is written only on an orderly stop; Startup reads it to detect a crash.
-        store.Update(s => s.Running = false);
+        store.Update(s => s.Running = false, saveNow: true);
         log.LogInformation("Служба остановлена, состояние сохранено");
     }
 
