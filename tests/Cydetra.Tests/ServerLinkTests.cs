@@ -7,6 +7,7 @@ using Cydetra.Service.State;
 namespace Cydetra.Tests;
 
 /// <summary>Pairing, the uninstall check, the server link and the UI pipe, run against the server stand-in.</summary>
+[Collection("Service")]
 public sealed class ServerLinkTests : IDisposable
 {
     private const string Service = "Cydetra.Service.dll";

@@ -3,6 +3,7 @@ using System.Diagnostics;
 namespace Cydetra.Tests;
 
 /// <summary>The service's console jobs, through the built program as Program.cs joins them.</summary>
+[Collection("Service")]
 public sealed class ServiceJobTests : IDisposable
 {
     private const string Service = "Cydetra.Service.dll";
