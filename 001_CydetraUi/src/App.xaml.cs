@@ -203,8 +203,12 @@ internal static class Demo
             game = new { stars = 42, level = "Знаток", level_emoji = "🎓", toNext = 4 },
         };
 
+    /// <summary>Обратный отсчёт warn1; следующий экран его останавливает.</summary>
+    static DispatcherTimer? _countdown;
+
     public static void Show(Presenter p, string s)
     {
+        _countdown?.Stop();
         switch (s)
         {
             case "timer":
@@ -233,6 +237,7 @@ internal static class Demo
                     if (t == 0) live.Stop();
                 };
                 live.Start();
+                _countdown = live;
                 break;
             case "blocked-limit":
                 p.Handle(J(State(0, false, false, "limit_reached", "2026-10-08T16:00:00")));

@@ -45,9 +45,15 @@ public static class AdminCommands
         code = new string(code.Where(char.IsDigit).ToArray());
         if (!TryOpen(statePath, out var store)) return ExitNoAccess;
 
-        var s = store.Read(x => new { x.DeviceId, x.Revoked, x.ServerBase, UninstallCodeSha256 = x.Policy?.UninstallCodeSha256 });
+        var s = store.Read(x => new { x.DeviceId, x.Revoked, x.ServerBase, UninstallCodeSha256 = x.Policy?.UninstallCodeSha256, HasToken = x.DeviceTokenProtected is not null });
         string? token;
         try { token = store.DeviceToken; } catch (System.Security.Cryptography.CryptographicException) { token = null; }
+        // Токен есть, но расшифровать его не удалось: ПК всё ещё подключён, без кода не удаляем.
+        if (token is null && s.HasToken && s.DeviceId is not null && !s.Revoked)
+        {
+            Print(new { ok = false, reason = "Нет доступа к данным Таймыча — запустите от имени администратора" });
+            return ExitNoAccess;
+        }
 
         if (s.DeviceId is null || token is null || s.Revoked)
         {

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using Cydetra.Service;
 using Cydetra.Service.State;
 
@@ -90,6 +91,10 @@ public sealed class ServerLinkTests : IDisposable
         var right = Proc.Run(Service, "uninstall-verify", "--code", "123456", "--state", State);
         Assert.Equal(0, right.Exit);
         Assert.Contains("\"verified\":false", right.Output);
+
+        // A paired state whose token this machine can't decrypt is no reason to skip the code.
+        File.WriteAllText(State, Regex.Replace(File.ReadAllText(State), "device_token_protected\":\"[^\"]+", "device_token_protected\":\"eA=="));
+        Assert.Equal(4, Proc.Run(Service, "uninstall-verify", "--code", "654321", "--state", State).Exit);
     }
 
     [Fact]
@@ -192,6 +197,10 @@ public sealed class ServerLinkTests : IDisposable
         _server.WaitInbox(device, m => Type(m) == "offline_code_used" && m.GetProperty("minutes").GetInt32() == 30);
         ui.Send(new { type = "offline_code", code });
         Assert.False(ui.Next("offline_code_result").GetProperty("ok").GetBoolean());
+
+        // A line over 8192 characters ends the connection even before its newline arrives.
+        ui.Write(new string('x', 9000));
+        Assert.Throws<EndOfStreamException>(() => ui.Next("none"));
     }
 
     [Fact]

@@ -21,8 +21,10 @@ public static class Accounts
         using var context = new PrincipalContext(ContextType.Machine);
         using var adminGroup = GroupPrincipal.FindByIdentity(context, IdentityType.Sid, AdminsSid);
         using var searcher = new PrincipalSearcher(new UserPrincipal(context));
-        foreach (var principal in searcher.FindAll())
+        using var found = searcher.FindAll();
+        foreach (var principal in found)
         {
+            using var owned = principal;
             if (principal is not UserPrincipal user)
                 continue;
             var enabled = user.Enabled ?? false;

@@ -129,7 +129,7 @@ public sealed class UiPipeServer : BackgroundService
             using var reader = new StreamReader(pipe, new UTF8Encoding(false),
                 detectEncodingFromByteOrderMarks: false, bufferSize: 4096, leaveOpen: true);
             string? line;
-            while (!ct.IsCancellationRequested && (line = await reader.ReadLineAsync(ct)) is not null)
+            while (!ct.IsCancellationRequested && (line = await ReadLineAsync(reader, ct)) is not null)
             {
                 // A line over 8192 characters ends the connection rather than being parsed.
                 if (line.Length > 8192) break;
@@ -153,6 +153,22 @@ public sealed class UiPipeServer : BackgroundService
             await pipe.DisposeAsync();
             _log.LogInformation("Интерфейс отключился от канала");
         }
+    }
+
+    /// <summary>
+    /// Строка канала без перевода строки. Читается не больше 8193 знаков, так что слишком длинная
+    /// строка не копится в памяти целиком, а обрывается и закрывает соединение.
+    /// </summary>
+    private static async Task<string?> ReadLineAsync(StreamReader reader, CancellationToken ct)
+    {
+        var line = new StringBuilder();
+        var next = new char[1];
+        while (await reader.ReadAsync(next, ct) == 1)
+        {
+            if (next[0] == '\n') return line.ToString().TrimEnd('\r');
+            if (line.Append(next[0]).Length > 8192) return line.ToString();
+        }
+        return line.Length > 0 ? line.ToString() : null;
     }
 
     /// <summary>Разбор сообщения интерфейса; битая команда не рвёт соединение.</summary>
