@@ -2,7 +2,7 @@ using Cydetra.Ui;
 
 namespace Cydetra.Tests;
 
-/// <summary>The tray UI's texts (Format.cs, linked from 001_CydetraUi).</summary>
+/// <summary>The tray UI's texts (Format.cs, linked from Cydetra.Ui).</summary>
 public class FormatTests
 {
     [Fact]
