@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 
 namespace Cydetra.Core;
 
-/// <summary>Common rules for the pairing/status protocol JSON: snake_case without magic (spec §5/§7).</summary>
+/// <summary>Common rules for the pairing/status protocol JSON: snake_case without magic.</summary>
 public static class CydetraJson {
     /// <summary>
     /// Shared instance; changing it changes the wire format for every message. Names must match

@@ -7,7 +7,7 @@ namespace Cydetra.Core;
 /// invariant culture so the device locale never changes digits or separators.
 /// </summary>
 public static class LocalTime {
-    /// <summary>Формат в тексте протокола: время "как на часах" без смещения (issue #20).</summary>
+    /// <summary>Формат в тексте протокола: время "как на часах" без смещения.</summary>
     public const string Format = "yyyy-MM-ddTHH:mm:ss";
     public const string DateFormat = "yyyy-MM-dd";
 
@@ -30,7 +30,7 @@ public static class LocalTime {
     public static DateTime TruncateToSecond(DateTime d) =>
         new(d.Ticks - d.Ticks % TimeSpan.TicksPerSecond, DateTimeKind.Unspecified);
 
-    // === UTC (ответы протокола: все времена ответа — в UTC, issue #71) ===
+    // === UTC (ответы протокола: все времена ответа — в UTC) ===
 
     /// <summary>UTC → protocol text "YYYY-MM-DDThh:mm:ssZ".</summary>
     public static string UtcText(DateTime utc) =>

@@ -5,7 +5,7 @@ using System.Text;
 namespace Cydetra.Core;
 
 /// <summary>
-/// Offline recovery codes (issue #67).
+/// Offline recovery codes.
 /// A code is a pure function of (secret, counter, minutes); minutes is the chosen extension length.
 /// The device remembers the last accepted counter and searches Window steps ahead. The counter
 /// only ever moves forward, so every code works exactly once (the anti-replay is the counter itself).

@@ -3,17 +3,17 @@ using System.Diagnostics;
 namespace Cydetra.Core;
 
 /// <summary>
-/// ДОВЕРЕННОЕ время устройства (issue #13): каноничное — UTC с сервера.
+/// ДОВЕРЕННОЕ время устройства: каноничное — UTC с сервера.
 /// Синхронизация при дыхании/pairing/status; между ними — монотонные часы (Stopwatch) с момента
 /// последней синхронизации. Без синка — системные часы.
 /// Расхождение более 5 минут — clock_drift_suspected. Локальное время нужно только для
-/// складывания дневных бюджетов — для этого берётся смещение сервера (issue #20).
+/// складывания дневных бюджетов — для этого берётся смещение сервера.
 /// </summary>
 public sealed class TrustedClock {
     private readonly Func<TimeSpan> _monotonic;
     private readonly Func<DateTime> _systemUtc;
     private readonly Func<DateTime> _systemLocal;
-    /// <summary>Все публичные члены под блокировкой: синк и чтение идут из разных потоков (issue #38).</summary>
+    /// <summary>Все публичные члены под блокировкой: синк и чтение идут из разных потоков.</summary>
     private readonly object _lock = new();
 
     private DateTime _serverUtc;
@@ -79,7 +79,7 @@ public sealed class TrustedClock {
     public TimeSpan Drift { get { lock (_lock) return _synced ? _systemUtc() - (_serverUtc + (_monotonic() - _monoAtSync)) : TimeSpan.Zero; } }
 
     /// <summary>
-    /// Правило §7: расхождение > 5 минут → одно событие clock_drift_suspected.
+    /// Расхождение > 5 минут → одно событие clock_drift_suspected.
     /// Повтор подавляется до возврата в пределы порога; возврат внутрь порога взводит флаг снова.
     /// </summary>
     public bool CheckDrift(out TimeSpan drift) {

@@ -8,7 +8,7 @@ public sealed record PolicyDay {
     /// <summary>
     /// Null means unknown, which is not the same as zero requests left.
     /// </summary>
-    public int? RequestsLeft { get; init; }                       // остаток дневных запросов ребёнка (issue #70); null — неизвестно
+    public int? RequestsLeft { get; init; }                       // остаток дневных запросов ребёнка; null — неизвестно
     // Своё (own) и чужое (others) экранное время; null — расчёт их не различает.
     public long? OwnSec { get; init; }
     public long OthersSec { get; init; }

@@ -29,17 +29,17 @@ public sealed record PolicyMessage {
     /// </summary>
     public int[] WarnMinutes { get; init; } = [10, 5, 1];
     public string? UninstallCodeSha256 { get; init; }
-    public string? OfflineSecret { get; init; }          // issue #67: секрет восстановительных кодов, hex
+    public string? OfflineSecret { get; init; }          // секрет восстановительных кодов, base64
     /// <summary>
     /// Highest offline-code step the device has accepted; a policy snapshot carrying it keeps older
     /// codes from being accepted again.
     /// </summary>
     public long OfflineUsedMax { get; init; }              // максимум принятых шагов устройства (анти-откат снимка)
 
-    // контракт v2: задания ребёнка.
+    // Задания ребёнка.
     public List<PolicyTask> Tasks { get; init; } = new();
 
-    // kid-friendly игра: отдельная витрина состояния игры.
+    // Отдельная витрина состояния игры.
     public PolicyGame Game { get; init; } = new();
 }
 
@@ -49,7 +49,7 @@ public sealed record PolicyTask {
     public string Title { get; init; } = "";
     public string Emoji { get; init; } = "⭐";
     public int RewardMin { get; init; }
-    // kid-friendly игра: звёздные очки как виртуальная валюта вокруг тех же заданий.
+    // Звёздные очки как виртуальная валюта вокруг тех же заданий.
     // RewardStars нужен, чтобы не угадывать, сколько очков даёт задание (сервер считает).
     public int RewardStars { get; init; }
     /// <summary>

@@ -14,7 +14,7 @@ public sealed record TaskDoneMessage
 }
 
 /// <summary>
-/// Ночной ответ родителя на задачу (§5.5). Минуты идут в «получено сегодня».
+/// Ночной ответ родителя на задачу. Минуты идут в «получено сегодня».
 /// </summary>
 public sealed record TaskAnswerMessage
 {
