@@ -47,7 +47,7 @@ public static class AdminCommands
 
         var s = store.Read(x => new { x.DeviceId, x.Revoked, x.ServerBase, UninstallCodeSha256 = x.Policy?.UninstallCodeSha256, HasToken = x.DeviceTokenProtected is not null });
         string? token;
-        try { token = store.DeviceToken; } catch (System.Security.Cryptography.CryptographicException) { token = null; }
+        try { token = store.DeviceToken; } catch (CryptographicException) { token = null; }
         // Токен есть, но расшифровать его не удалось: ПК всё ещё подключён, без кода не удаляем.
         if (token is null && s.HasToken && s.DeviceId is not null && !s.Revoked)
         {
@@ -76,13 +76,13 @@ public static class AdminCommands
             using var resp = await ServerHttp.SendAsync(http, bases,
                 b => new HttpRequestMessage(HttpMethod.Post, b + "agent/uninstall/verify")
                 {
-                    Content = new StringContent(body, System.Text.Encoding.UTF8, "application/json")
+                    Content = new StringContent(body, Encoding.UTF8, "application/json")
                 },
                 4, CancellationToken.None);
 
             if (resp.IsSuccessStatusCode)
             {
-                store.Update(st => st.Revoked = true, true);      // снимаем защиту
+                store.Update(st => st.Revoked = true, saveNow: true);      // снимаем защиту
                 Print(new { ok = true, reason = "Код верный — Selreto будет удалён", verified = true });
                 return ExitOk;
             }

@@ -27,9 +27,6 @@ public static class PairCommand
     private sealed record PairStatusResponse(
         string Status, string? DeviceId, string? DeviceToken, string? OfflineSecret);
 
-    /// <summary>Статус 410: код истёк или уже использован — ПК получает новый код.</summary>
-    private const HttpStatusCode Gone = HttpStatusCode.Gone;
-
     /// <summary>
     /// Полный цикл подключения. Возвращает код завершения: 0 — связали, 1 — ошибка или отмена.
     /// </summary>
@@ -39,7 +36,7 @@ public static class PairCommand
         // (`{"event":...}`) — мастер установки парсит построчно.
         void Emit(object o)
         {
-            if (json) Console.WriteLine(System.Text.Json.JsonSerializer.Serialize(o));
+            if (json) Console.WriteLine(JsonSerializer.Serialize(o));
         }
         void Say(string text) { if (!json) Console.WriteLine(text); }
 
@@ -52,7 +49,7 @@ public static class PairCommand
         var baseUri = new Uri(serverBase.TrimEnd('/') + "/");
         // All HTTP calls go through this list of bases; the baseUri above is kept only for display
         // and for what gets saved.
-        var bases = Cydetra.Service.Server.ServerHttp.Bases(serverBase);
+        var bases = ServerHttp.Bases(serverBase);
 
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
         http.DefaultRequestHeaders.UserAgent.ParseAdd("Cydetra/" + MachineInfo.AgentVersion);
@@ -136,11 +133,10 @@ public static class PairCommand
             utc_offset_sec = MachineInfo.UtcOffsetSec(),
             roblox_username = WindowsSession.InteractiveUser().User,
         };
-        string json = Cydetra.Core.CydetraJson.Serialize(request);
+        string json = CydetraJson.Serialize(request);
         HttpResponseMessage resp;
         try
         {
-            // The last argument, 6, is passed to ServerHttp.SendAsync together with the base list.
             resp = await ServerHttp.SendAsync(http, bases,
                 b => new HttpRequestMessage(HttpMethod.Post, b + "pair/start")
                 {
@@ -186,7 +182,7 @@ public static class PairCommand
                 using var resp = await http.GetAsync(@base + "/pair/" + Uri.EscapeDataString(pairId), ct);
                 // Returning null makes RunAsync ask for a new code instead of treating this as an
                 // error.
-                if (resp.StatusCode == Gone) return null; // истёк — вернуться за новым кодом
+                if (resp.StatusCode == HttpStatusCode.Gone) return null; // истёк — вернуться за новым кодом
                 // A server error does not end polling; it goes on every 2 seconds until 410, a
                 // link, or cancellation.
                 if (!resp.IsSuccessStatusCode) continue;
@@ -209,7 +205,6 @@ public static class PairCommand
         // the token is stored as its UTF-8 text.
         var secret = StateStore.Protect(Convert.FromBase64String(linked.OfflineSecret!));
 
-        // The second argument, true, is passed to Update together with the changes.
         store.Update(s =>
         {
             s.DeviceId = linked.DeviceId;
@@ -225,6 +220,6 @@ public static class PairCommand
             s.LastOfflineCounter = 0;
             s.LocalGrants.Clear();
             s.Outbox.Clear();
-        }, true);
+        }, saveNow: true);
     }
 }

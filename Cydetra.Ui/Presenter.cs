@@ -243,7 +243,7 @@ public sealed class Presenter
         _blocked = new BlockedWindow(reason, next ?? _next, _now,
             canAsk: _requestsLeftHint > 0,
             ask: ShowRequest, code: ShowCode,
-            tasks: HasOpenTasks() ? ShowTasks : (Action?)null);
+            tasks: HasOpenTasks() ? ShowTasks : null);
         _blocked.Closed += (_, _) => _blocked = null;
         _blocked.Show();
         _blocked.Activate();

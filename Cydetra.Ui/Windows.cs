@@ -22,7 +22,6 @@ public partial class CardWindow : Window
         params (string Text, string Style, Action? OnClick)[] buttons)
     {
         InitializeComponent();
-        // The true argument is passed to NoActivate for cards; BlockedWindow passes false.
         NoActivate.Apply(this, true);
         Kind = kind;
         TitleText.Text = title;

@@ -10,8 +10,6 @@ public sealed record Override
     public const string UnlimitedToday = "unlimited_today";
     public const string Grant = "grant";   // temporary "play now"
 
-    public Override() { }
-
     /// <summary>
     /// Kind holds one of the constants above; which optional fields below it fills depends on that
     /// kind.

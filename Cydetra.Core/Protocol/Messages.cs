@@ -8,8 +8,6 @@ namespace Cydetra.Core.Protocol;
 /// </summary>
 public sealed record UsageMessage
 {
-    public UsageMessage() { }
-
     public string Type { get; init; } = "usage";
     public string Date { get; init; } = "";
     public long UsedSec { get; init; }
@@ -22,8 +20,6 @@ public sealed record UsageMessage
 
 public sealed record RequestMessage
 {
-    public RequestMessage() { }
-
     public string Type { get; init; } = "request";
     public string LocalId { get; init; } = "";
     public string Reason { get; init; } = "";
@@ -32,8 +28,6 @@ public sealed record RequestMessage
 /// <summary>Child-side security/tamper signal.</summary>
 public sealed record SecurityMessage
 {
-    public SecurityMessage() { }
-
     // Values of Kind.
     public const string AgentKilled = "agent_killed";
     public const string UninstallAttempt = "uninstall_attempt";
@@ -58,8 +52,6 @@ public sealed record SecurityMessage
 /// </summary>
 public sealed record OfflineCodeUsedMessage
 {
-    public OfflineCodeUsedMessage() { }
-
     public string Type { get; init; } = "offline_code_used";
     /// <summary>
     /// Identifies the spent code by its counter rather than the code text itself.
@@ -73,8 +65,6 @@ public sealed record OfflineCodeUsedMessage
 /// </summary>
 public sealed record PingMessage
 {
-    public PingMessage() { }
-
     public string Type { get; init; } = "ping";
 }
 

@@ -102,7 +102,7 @@ public sealed class Enforcer(
         // Running is still true only when the last run ended without StopAsync. It is reported
         // only for paired devices, and Running is set to true again right after so the next crash
         // is caught too.
-        if (wasRunning && hadToken) Security("agent_killed", "Прошлый запуск службы завершился аварийно (служба была остановлена или ПК выключен без завершения работы)");
+        if (wasRunning && hadToken) Security(SecurityMessage.AgentKilled, "Прошлый запуск службы завершился аварийно (служба была остановлена или ПК выключен без завершения работы)");
         store.Update(s => s.Running = true);
         log.LogInformation("Контроль запущен. Файл состояния: {Path}", store.Path);
     }
@@ -144,7 +144,7 @@ public sealed class Enforcer(
 
         var awake = AwakeGapSec();
         var (mode, policy, own, grants, localBonus) = store.Read(s => (
-            s.DeviceTokenProtected is null ? "not_paired" : s.Revoked ? "revoked" : "active",
+            s.DeviceTokenProtected is null ? AgentStatus.ModeNotPaired : s.Revoked ? AgentStatus.ModeRevoked : AgentStatus.ModeActive,
             s.Policy, s.UsedSec.GetValueOrDefault(today), s.LocalGrants.ToList(), s.LocalBonusMin.GetValueOrDefault(today)));
         // Своё время — из локального счётчика, время других устройств — из последней политики.
         var others = Others(policy, today);
@@ -152,18 +152,18 @@ public sealed class Enforcer(
 
         if (mode != _lastMode)
         {
-            log.LogInformation("Режим: {Mode} — {Text}", mode, AgentStatus.TextFor(mode, "ok"));
-            if (mode == "revoked") ui.Publish(new { type = "revoked", text = "Таймыч отключён родителем. Ограничений больше нет." });
+            log.LogInformation("Режим: {Mode} — {Text}", mode, AgentStatus.TextFor(mode, Decision.Reasons.Ok));
+            if (mode == AgentStatus.ModeRevoked) ui.Publish(new { type = "revoked", text = "Таймыч отключён родителем. Ограничений больше нет." });
             _lastMode = mode;
         }
         // When the device is unpaired or revoked the network is unblocked and time is neither
         // counted nor enforced. _playing is still updated so that, once active again, a gap is
         // only charged if play was seen before it.
-        if (mode != "active")
+        if (mode != AgentStatus.ModeActive)
         {
             SetNetwork(false);
             _playing = playingNow;
-            Publish(mode, new(true, "ok", null, null, null, 0), policy, used, playingNow, now);
+            Publish(mode, new(true, Decision.Reasons.Ok, null, null, null, 0), policy, used, playingNow, now);
             return;
         }
 
@@ -179,7 +179,7 @@ public sealed class Enforcer(
             // A marker file next to the state file suppresses only the parent report; the time is
             // still counted.
             if (!File.Exists(Path.Combine(Path.GetDirectoryName(store.Path)!, "tamper-suspended.json")))
-                Security("agent_suspended", $"Таймыч не работал {AgentStatus.Minutes(Math.Max(1, awake / 60))} при включённом компьютере — время засчитано как игра");
+                Security(SecurityMessage.AgentSuspended, $"Таймыч не работал {AgentStatus.Minutes(Math.Max(1, awake / 60))} при включённом компьютере — время засчитано как игра");
         }
 
         var decision = Evaluate(now, today, policy, used, grants, localBonus);
@@ -214,9 +214,8 @@ public sealed class Enforcer(
         Warn(decision, playingNow, policy?.WarnMinutes ?? [10, 5, 1]);
         SetNetwork(!decision.Allowed);
 
-        var drift = TimeSpan.Zero;
-        if (clock.CheckDrift(out drift))
-            Security("clock_changed", $"Системные часы расходятся с расчётными на {Math.Round(drift.TotalMinutes)} мин");
+        if (clock.CheckDrift(out var drift))
+            Security(SecurityMessage.ClockChanged, $"Системные часы расходятся с расчётными на {Math.Round(drift.TotalMinutes)} мин");
 
         Publish(mode, decision, policy, used, playingNow, now);
         if (_tick % SaveEverySec == 0) store.SaveIfDirty();
@@ -291,7 +290,7 @@ public sealed class Enforcer(
                 if (!string.Equals(proc.ProcessName + ".exe", p.Name, StringComparison.OrdinalIgnoreCase)) continue; // PID переиспользован
                 proc.Kill(entireProcessTree: true);
                 killed++;
-                log.LogWarning("Roblox закрыт: {Name} (PID {Pid}) — {Reason}", p.Name, p.Pid, AgentStatus.TextFor("active", d.Reason));
+                log.LogWarning("Roblox закрыт: {Name} (PID {Pid}) — {Reason}", p.Name, p.Pid, AgentStatus.TextFor(AgentStatus.ModeActive, d.Reason));
             }
             catch (ArgumentException) { } // уже завершился
             catch (InvalidOperationException) { }
@@ -300,7 +299,7 @@ public sealed class Enforcer(
         // A rescan is asked for even when nothing was killed, so the next tick sees the processes
         // that are really left.
         detector.RequestRescan();
-        if (killed > 0) ui.Publish(new { type = "blocked", reason = d.Reason, reasonText = AgentStatus.TextFor("active", d.Reason), nextAllowedAt = LocalTime.ToText(d.NextAllowedAt) });
+        if (killed > 0) ui.Publish(new { type = "blocked", reason = d.Reason, reasonText = AgentStatus.TextFor(AgentStatus.ModeActive, d.Reason), nextAllowedAt = LocalTime.ToText(d.NextAllowedAt) });
     }
 
     private void SetNetwork(bool blocked)
@@ -377,9 +376,8 @@ public sealed class Enforcer(
             while (_codeFailures.Count > 0 && now - _codeFailures.Peek() > CodeFailureWindow) _codeFailures.Dequeue();
             if (_codeFailures.Count >= MaxCodeFailures) return (false, 0, "Слишком много неверных попыток. Попробуйте через 10 минут");
 
-            // Only wrong codes count toward the lockout. The 20 is the search window passed to
-            // Find after lastUsed.
-            if (OfflineCodes.Find(secretBytes, code, lastUsed, 20) is not { } found) { _codeFailures.Enqueue(now); return (false, 0, "Неверный или уже использованный код"); }
+            // Only wrong codes count toward the lockout.
+            if (OfflineCodes.Find(secretBytes, code, lastUsed, OfflineCodes.Window) is not { } found) { _codeFailures.Enqueue(now); return (false, 0, "Неверный или уже использованный код"); }
 
             var today = LocalTime.DateText(now);
             var (policy, own, grants, localBonus) = store.Read(s => (s.Policy, s.UsedSec.GetValueOrDefault(today), s.LocalGrants.ToList(), s.LocalBonusMin.GetValueOrDefault(today)));
@@ -387,10 +385,10 @@ public sealed class Enforcer(
             // за лимит (например, другими устройствами), добираем разницу, чтобы код дал ровно свои минуты.
             var offlineUsed = own + Others(policy, today);
             var decision = Evaluate(now, today, policy, offlineUsed, grants, localBonus);
-            if (decision.Allowed || decision.Reason == "limit_reached")
+            if (decision.Allowed || decision.Reason == Decision.Reasons.LimitReached)
             {
                 var add = found.Minutes;
-                if (decision.Reason == "limit_reached")
+                if (decision.Reason == Decision.Reasons.LimitReached)
                 {
                     var rules = policy?.Rules ?? new Rules();
                     var bonus = policy?.Day.Date == today ? policy.Day.BonusMin : 0;
@@ -428,8 +426,8 @@ public sealed class Enforcer(
 
     public (bool Ok, string Message) SendTaskDone(string taskId)
     {
-        var (link, policy) = store.Read(s => (s.DeviceTokenProtected is not null && !s.Revoked ? "on" : "off", s.Policy));
-        if (link == "off") return (false, "Таймыч не подключён к родителю");
+        var (linked, policy) = store.Read(s => (s.DeviceTokenProtected is not null && !s.Revoked, s.Policy));
+        if (!linked) return (false, "Таймыч не подключён к родителю");
         var task = policy?.Tasks.FirstOrDefault(t => t.Id == taskId);
         if (task is null) return (false, "Такого задания нет");
         // Tasks already approved or waiting for review can't be sent again; any other status may
@@ -454,8 +452,8 @@ public sealed class Enforcer(
     /// </summary>
     public (bool Ok, string? LocalId, string Message) SendRequest(string? reason)
     {
-        var (link, policy) = store.Read(s => (s.DeviceTokenProtected is not null && !s.Revoked ? "on" : "off", s.Policy));
-        if (link == "off") return (false, null, "Таймыч не подключён к родителю");
+        var (linked, policy) = store.Read(s => (s.DeviceTokenProtected is not null && !s.Revoked, s.Policy));
+        if (!linked) return (false, null, "Таймыч не подключён к родителю");
 
         // Дневной лимит просьб — из последней политики; на сервере лимит — главный.
         var today = LocalTime.DateText(clock.LocalNow);

@@ -69,8 +69,6 @@ public sealed class ServerClient : BackgroundService
                 // Свежие учётные данные может записать CLI pair в этот же файл (другой процесс) — подхватываем.
                 if (!await Delay(IdleCheck, ct))
                     break;
-                // The pair CLI writes this file from another process; Reload picks up its
-                // credentials.
                 _store.Reload();
                 continue;
             }

@@ -30,14 +30,14 @@ public sealed class AgentState
     /// <summary>Last server policy (replayed offline).</summary>
     public PolicyMessage? Policy { get; set; }
 
-    /// <summary>Used seconds per account today.</summary>
+    /// <summary>Used seconds per day (yyyy-MM-dd).</summary>
     public Dictionary<string, long> UsedSec { get; set; } = new();
 
-    /// <summary>LocalBonus per account today (minutes).</summary>
+    /// <summary>LocalBonus per day (minutes).</summary>
     public Dictionary<string, int> LocalBonusMin { get; set; } = new();
 
     /// <summary>Local extra-time grants accepted while offline.</summary>
-    public List<Cydetra.Core.Policy.Override> LocalGrants { get; set; } = new();
+    public List<Override> LocalGrants { get; set; } = new();
 
     /// <summary>Last counter of an accepted offline grant.</summary>
     public long LastOfflineCounter { get; set; }

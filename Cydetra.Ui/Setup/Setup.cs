@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.DirectoryServices.AccountManagement;
 using QRCoder;
-using WpfLab = System.Windows;
+using Wpf = System.Windows;
 using WpfMedia = System.Windows.Media;
 
 /// <summary>Управление локальными учётными записями Windows (через DirectoryServices, без cmd-строк).</summary>
@@ -176,7 +176,7 @@ public static class Qr
                 if (!matrix[y][x]) continue;
                 // Modules are drawn slightly larger than one unit so neighbours overlap. With
                 // Nonzero fill this hides anti-aliasing seams between adjacent squares.
-                geometry.Children.Add(new WpfMedia.RectangleGeometry(new WpfLab.Rect(x, y, 1.02, 1.02)));
+                geometry.Children.Add(new WpfMedia.RectangleGeometry(new Wpf.Rect(x, y, 1.02, 1.02)));
             }
         }
 
@@ -184,7 +184,7 @@ public static class Qr
         // The white background covers exactly size×size units with no quiet zone, so any margin
         // has to come from the layout that shows the image.
         group.Children.Add(new WpfMedia.GeometryDrawing(WpfMedia.Brushes.White, null,
-            new WpfMedia.RectangleGeometry(new WpfLab.Rect(0, 0, size, size))));
+            new WpfMedia.RectangleGeometry(new Wpf.Rect(0, 0, size, size))));
         group.Children.Add(new WpfMedia.GeometryDrawing(
             new WpfMedia.SolidColorBrush(WpfMedia.Color.FromRgb(0x1F, 0x29, 0x37)),
             null, geometry));
